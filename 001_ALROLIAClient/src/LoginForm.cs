@@ -84,11 +84,11 @@ namespace ALROLIA.Client
             {
                 switch (state)
                 {
-                    case RelayControlClient.State.Registering:
+                    case RelayControlClient.State.Connecting:
                         SetStatus(text, System.Drawing.Color.DarkOrange);
                         break;
 
-                    case RelayControlClient.State.Registered:
+                    case RelayControlClient.State.Online:
                         SetStatus(_sessionInProgress ? "In session" : "Ready to connect",
                                   System.Drawing.Color.SeaGreen);
                         // The ID is refreshed on every successful registration, not only at
@@ -156,7 +156,7 @@ namespace ALROLIA.Client
             catch { }
         }
 
-        private static void LogLine(string m)
+        internal static void LogLine(string m)
         {
             try
             {
@@ -287,6 +287,10 @@ namespace ALROLIA.Client
             {
                 using var sf = new SettingsForm();
                 sf.ShowDialog(this);
+                // The dialog saves its own copy; reload so the next viewer meets the change.
+                _settings = AppSettings.Load() ?? new AppSettings();
+                ApplyPartnerIdHistory(txtPartnerID);
+                RefreshRecentList();
             };
             MakeRounded(settings, 9);
             g.Controls.Add(settings, 2, 0);
@@ -592,7 +596,6 @@ namespace ALROLIA.Client
                 BackColor = System.Drawing.Color.White,
                 Font = new System.Drawing.Font("Consolas", 15F, System.Drawing.FontStyle.Bold),
                 ForeColor = ClrText,
-                PlaceholderText = "000 000 000"
             };
             ApplyPartnerIdHistory(txtPartnerID);
             card.Controls.Add(FieldShell(txtPartnerID), 0, 2);
@@ -605,7 +608,6 @@ namespace ALROLIA.Client
                 CharacterCasing = CharacterCasing.Upper,
                 Font = new System.Drawing.Font("Consolas", 15F, System.Drawing.FontStyle.Bold),
                 ForeColor = ClrText,
-                PlaceholderText = "······"
             };
             card.Controls.Add(FieldShell(txtPartnerPass), 0, 4);
 
@@ -852,7 +854,7 @@ namespace ALROLIA.Client
             // A packet that fails part way leaves the fields as they were set up to that point.
             try
             {
-                if (packet.Type == PacketType.DeviceInfo)
+                if (packet.Type == PacketType.ConnectionRequest)
                 {
                     string[] info = System.Text.Encoding.UTF8.GetString(packet.Data).Split('|');
                     string viewerId = info.Length > 0 ? info[0] : "unknown";
@@ -880,7 +882,7 @@ namespace ALROLIA.Client
                         // the consent prompt. The wait in minutes is floored to at least 1; for
                         // example, a 20-second remaining lock still reports "LOCKED|1".
                         await _hostNetwork!.SendPacketAsync(
-                            new Packet(PacketType.ConsentDeny,
+                            new Packet(PacketType.ConsentDenied,
                                 System.Text.Encoding.UTF8.GetBytes(
                                     $"LOCKED|{Math.Max(1, (int)wait.TotalMinutes)}")));
                         ToastNotification.Show("Connection Blocked",
@@ -919,7 +921,7 @@ namespace ALROLIA.Client
                     return;
                 }
 
-                if (packet.Type == PacketType.TrustResponse)
+                if (packet.Type == PacketType.TrustProof)
                 {
                     // All four conditions must hold: a challenge is outstanding, it is under 30
                     // seconds old, the bound key is known, and the signature verifies over exactly
@@ -954,7 +956,7 @@ namespace ALROLIA.Client
                     return;
                 }
 
-                if (packet.Type == PacketType.AuthenticateRequest)
+                if (packet.Type == PacketType.AuthenticationResponse)
                 {
                     // The relay's PIN already gates who can connect, but this password is the
                     // only check that the person on THIS machine agreed to hand over control.
@@ -967,7 +969,7 @@ namespace ALROLIA.Client
                         || _consentGrantedForDevice != viewerId
                         || DateTime.UtcNow - _consentGrantedAtUtc > ConsentValidFor)
                     {
-                        await _hostNetwork!.SendPacketAsync(new Packet(PacketType.ConsentDeny, Array.Empty<byte>()));
+                        await _hostNetwork!.SendPacketAsync(new Packet(PacketType.ConsentDenied, Array.Empty<byte>()));
                         ToastNotification.Show("Connection Blocked",
                             "A connection tried to authenticate without approval.",
                             ToastNotification.ToastType.Warning, 5000);
@@ -994,7 +996,7 @@ namespace ALROLIA.Client
 
                         string machineName = Environment.MachineName + " (" + Environment.UserName + ")";
 
-                        await _hostNetwork!.SendPacketAsync(new Packet(PacketType.AuthenticateSuccess, System.Text.Encoding.UTF8.GetBytes(machineName)));
+                        await _hostNetwork!.SendPacketAsync(new Packet(PacketType.AccessGranted, System.Text.Encoding.UTF8.GetBytes(machineName)));
                         OpenSession(isHost: true, partnerDisplayName: _pendingViewerName ?? "Partner", partnerDeviceId: _pendingViewerId ?? "unknown");
                     }
                     else
@@ -1004,7 +1006,7 @@ namespace ALROLIA.Client
                         // the toast already includes this attempt.
                         int remaining = _rateLimiter.RemainingAttempts(viewerId);   // AFTER this failure
 
-                        await _hostNetwork!.SendPacketAsync(new Packet(PacketType.AuthenticateDenied, System.Text.Encoding.UTF8.GetBytes($"DENIED|{remaining}")));
+                        await _hostNetwork!.SendPacketAsync(new Packet(PacketType.AccessDenied, System.Text.Encoding.UTF8.GetBytes($"DENIED|{remaining}")));
                         ToastNotification.Show("Failed Authentication", $"Wrong password. {remaining} attempts left.", ToastNotification.ToastType.Warning, 5000);
                     }
                 }
@@ -1035,7 +1037,7 @@ namespace ALROLIA.Client
 
             if (consent == ConsentDialog.ConsentResult.Deny)
             {
-                await _hostNetwork!.SendPacketAsync(new Packet(PacketType.ConsentDeny, Array.Empty<byte>()));
+                await _hostNetwork!.SendPacketAsync(new Packet(PacketType.ConsentDenied, Array.Empty<byte>()));
                 return;
             }
 
@@ -1161,7 +1163,7 @@ namespace ALROLIA.Client
             Activate();
 
             // Restore the reachability indicator for whichever role we ended as.
-            bool registered = _relay?.CurrentState == RelayControlClient.State.Registered;
+            bool registered = _relay?.CurrentState == RelayControlClient.State.Online;
             SetStatus(registered ? "Ready to connect" : "Reconnecting…",
                       registered ? System.Drawing.Color.SeaGreen : System.Drawing.Color.DarkOrange);
 

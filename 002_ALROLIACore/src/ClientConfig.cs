@@ -17,6 +17,9 @@ namespace ALROLIA.Core
 
         public bool DevMode { get; set; } = false;
 
+        // The production relay speaks TLS; a client-config.json turns it off for the local stand-in.
+        public bool UseTls { get; set; } = true;
+
         public bool SkipCertValidation { get; set; } = false;
         // Overridable in client-config.json (beside the EXE or in %AppData%\ALROLIA).
         public string PinnedCertThumbprint { get; set; } =

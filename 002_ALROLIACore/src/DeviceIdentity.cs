@@ -48,7 +48,7 @@ namespace ALROLIA.Core
         /// a leading zero.</summary>
         private const ulong NumericIdSpace = 900_000_000UL;
 
-        private static string DeriveNumericId(byte[] spki)
+        internal static string DeriveNumericId(byte[] spki)
         {
             byte[] hash = SHA256.HashData(spki);
             // First 8 bytes of the hash as an unsigned value, top bit cleared.

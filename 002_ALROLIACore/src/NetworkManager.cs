@@ -78,7 +78,7 @@ namespace ALROLIA.Core
                 Log($"Connecting securely to {serverIP}...");
 
                 (TcpClient tcp, Stream s) =
-                    await RelayControlClient.DialAsync(serverIP, serverPort);
+                    await RelayControlClient.DialAsync(serverIP, serverPort, System.Threading.CancellationToken.None);
                 _client = tcp;
                 _stream = s;
                 SetupClient();
@@ -480,7 +480,7 @@ namespace ALROLIA.Core
                     if (headerRead < 4)
                     {
                         Log("Peer closed the connection (clean EOF).");
-                        return;                        // local close → see finally block
+                        return;                        // a drop unless we closed → see finally block
                     }
 
                     int dataSize = BitConverter.ToInt32(lengthBuffer, 0);
@@ -545,11 +545,11 @@ namespace ALROLIA.Core
 
                 Log(benign ? $"Stream closed locally (this side shut the session down): {ex.Message}"
                             : $"Stream dropped by network/peer: {ex.GetType().Name} — {ex.Message}");
-
-                if (!_closing) OnDisconnected?.Invoke();
             }
             finally
             {
+                // Any end that this side did not start (EOF, a bad frame, an exception) is a drop.
+                if (!_closing) OnDisconnected?.Invoke();
                 Close();
             }
         }
