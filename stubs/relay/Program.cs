@@ -13,15 +13,17 @@ public sealed class Relay
 {
     private static readonly TimeSpan HostTimeout = TimeSpan.FromSeconds(10);
 
-    private readonly TcpListener _listener;
+    private TcpListener _listener;
+    private int _port;
     private readonly ConcurrentDictionary<string, Stream> _hosts = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<(TcpClient, Stream)>> _pending = new();
 
     public event Action<string> OnLog;
 
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+    /// <summary>The port given, or the one the system chose for 0; kept across Stop and Start.</summary>
+    public int Port => _port;
 
-    public Relay(int port) => _listener = new TcpListener(IPAddress.Loopback, port);
+    public Relay(int port) => _port = port;
 
     public static void Main(string[] args)
     {
@@ -33,7 +35,9 @@ public sealed class Relay
 
     public void Start()
     {
+        _listener = new TcpListener(IPAddress.Loopback, _port);
         _listener.Start();
+        _port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         Log($"Listening on 127.0.0.1:{Port}");
         _ = AcceptLoopAsync();
     }
@@ -120,7 +124,8 @@ public sealed class Relay
                 if (line == "PING") await WriteLineAsync(stream, "PONG");
         }
         catch { }
-        _hosts.TryRemove(numericId, out _);
+        // Only this registration: after a restart the id may already belong to a new one.
+        ((ICollection<KeyValuePair<string, Stream>>)_hosts).Remove(new KeyValuePair<string, Stream>(numericId, stream));
         Log($"Host {numericId} went offline.");
         client.Close();
     }

@@ -105,14 +105,16 @@ internal static class Harness
 /// </summary>
 internal sealed class FakeViewer : IDisposable
 {
-    public readonly ECDsa Key = ECDsa.Create();
+    public readonly ECDsa Key;
     public readonly string PublicKey;
     public readonly string DeviceId;
     public readonly NetworkManager Net = new NetworkManager();
     private readonly BlockingCollection<Packet> _inbox = new BlockingCollection<Packet>();
 
-    public FakeViewer()
+    /// <summary>A new device, or the device of <paramref name="sameDevice"/> on a new connection.</summary>
+    public FakeViewer(FakeViewer sameDevice = null)
     {
+        Key = sameDevice?.Key ?? ECDsa.Create();
         PublicKey = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo());
         DeviceId = DeviceIdentity.IdFromPublicKey(PublicKey);
         Net.OnPacketReceived += p => _inbox.Add(p);
