@@ -639,22 +639,16 @@ public class MainForm : Form
         _voicePlayer?.Stop();
         try { _clipboard?.Dispose(); } catch { }
 
-        if (notifyPartner)
+        // The partner is told before the connection closes, off the UI thread: a send begun on
+        // this thread may need it to finish.
+        var nm = _nm;
+        bool cancelFile = notifyPartner && _outgoingName != null;
+        _ = Task.Run(async () =>
         {
-            // Off the UI thread: NetworkManager's awaits would otherwise wait for this thread.
-            var nm = _nm;
-            bool cancelFile = _outgoingName != null;
-            try
-            {
-                Task.Run(async () =>
-                {
-                    if (cancelFile) await nm.SendPacketAsync(new Packet(PacketType.FileTransferCancel, Array.Empty<byte>()));
-                    await nm.SendPacketAsync(new Packet(PacketType.Disconnect, Array.Empty<byte>()));
-                }).Wait(2000);
-            }
-            catch { }
-        }
-        _nm.Close();
+            if (cancelFile) await nm.SendPacketAsync(new Packet(PacketType.FileTransferCancel, Array.Empty<byte>()));
+            if (notifyPartner) await nm.SendPacketAsync(new Packet(PacketType.Disconnect, Array.Empty<byte>()));
+            nm.Close();
+        });
         DropIncoming();
         lock (_captureLock) { _capturer?.Dispose(); _capturer = null; }
         _toolbar?.EndSession();

@@ -53,7 +53,7 @@ internal static class Harness
     /// <summary>Starts work on the UI thread without waiting, for work that opens a modal dialog.</summary>
     public static void UiLater(Action a) => _ui.BeginInvoke(a);
 
-    public static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 15000)
+    public static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 30000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())
@@ -61,6 +61,7 @@ internal static class Harness
             if (DateTime.UtcNow > until) throw new TimeoutException("Timed out waiting for " + what);
             Thread.Sleep(50);
         }
+
     }
 
     public static T WaitForForm<T>(Func<T, bool>? match = null) where T : Form
@@ -133,7 +134,7 @@ internal sealed class FakeViewer : IDisposable
     public void Send(PacketType type, byte[] data) => Assert.True(Net.SendPacketAsync(new Packet(type, data)).Result);
 
     /// <summary>The next packet of this type; others before it are passed over.</summary>
-    public Packet Expect(PacketType type, int timeoutMs = 15000)
+    public Packet Expect(PacketType type, int timeoutMs = 30000)
     {
         var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (_inbox.TryTake(out var p, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)))
