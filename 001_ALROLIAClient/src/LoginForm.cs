@@ -605,7 +605,6 @@ namespace ALROLIA.Client
             {
                 BorderStyle = BorderStyle.None,
                 BackColor = System.Drawing.Color.White,
-                CharacterCasing = CharacterCasing.Upper,
                 Font = new System.Drawing.Font("Consolas", 15F, System.Drawing.FontStyle.Bold),
                 ForeColor = ClrText,
             };

@@ -34,6 +34,7 @@ public class MainForm : Form
     private readonly ScreenView? _view;
     private readonly Label? _lblStatus;
     private readonly ComboBox? _monitorPicker;
+    private List<MonitorInfo> _monitors = new();
     private readonly object _canvasLock = new();
     private Bitmap? _canvas;
     private IVideoDecoder? _decoder;
@@ -106,13 +107,8 @@ public class MainForm : Form
             _monitorPicker.Location = new Point(strip.Width - _monitorPicker.Width - 8, 4);
             _monitorPicker.SelectionChangeCommitted += (s, e) =>
             {
-                Send(PacketType.MonitorSelect, Encoding.UTF8.GetBytes(((MonitorInfo)_monitorPicker.SelectedItem).Index.ToString()));
+                Send(PacketType.MonitorSelect, Encoding.UTF8.GetBytes(_monitors[_monitorPicker.SelectedIndex].Index.ToString()));
                 _view!.Focus();
-            };
-            _monitorPicker.Format += (s, e) =>
-            {
-                var m = (MonitorInfo)e.ListItem;
-                e.Value = $"Monitor {m.Index + 1}: {m.Width}×{m.Height}{(m.IsPrimary ? " (primary)" : "")}";
             };
 
             _view = new ScreenView { Parent = this, Dock = DockStyle.Fill };
@@ -423,8 +419,10 @@ public class MainForm : Form
     private void ShowMonitorChoice(List<MonitorInfo> monitors)
     {
         if (_monitorPicker == null || monitors.Count < 2) return;
+        _monitors = monitors;
         _monitorPicker.Items.Clear();
-        foreach (var m in monitors) _monitorPicker.Items.Add(m);
+        foreach (var m in monitors)
+            _monitorPicker.Items.Add($"Monitor {m.Index + 1}: {m.Width}×{m.Height}{(m.IsPrimary ? " (primary)" : "")}");
         _monitorPicker.SelectedIndex = Math.Max(0, monitors.FindIndex(m => m.IsPrimary));
         _monitorPicker.Visible = true;
     }
