@@ -267,10 +267,9 @@ public class MainForm : Form
                     Send(PacketType.AuthenticationResponse, Encoding.UTF8.GetBytes(_password));
                     break;
                 case PacketType.ConsentDenied:
-                    UiInvoke(() => Fail(DescribeRefusal(text())));
-                    break;
                 case PacketType.AccessDenied:
-                    UiInvoke(() => Fail(DescribeRefusal(text())));
+                    string reason = text();
+                    UiInvoke(() => Fail(DescribeRefusal(reason)));
                     break;
                 case PacketType.AccessGranted:
                     string machine = text();
