@@ -159,6 +159,8 @@ public class HostToolbarForm : Form
             Font = new Font("Segoe UI", 9),
             BackColor = Color.FromArgb(248, 249, 250)
         };
+        // The fill docks last only from the front; further back, the panels above cover its first lines.
+        _chat.BringToFront();
 
         // Session timer
         _timer = new System.Windows.Forms.Timer { Interval = 1000 };
