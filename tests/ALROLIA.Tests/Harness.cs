@@ -81,6 +81,16 @@ internal static class Harness
         Ui(() => box.Close());
     }
 
+    public static string Xdotool(string args, bool allowFailure = false)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
+        using var p = System.Diagnostics.Process.Start(psi);
+        string output = p.StandardOutput.ReadToEnd().Trim();
+        p.WaitForExit();
+        if (p.ExitCode != 0 && !allowFailure) throw new InvalidOperationException("xdotool " + args + " failed");
+        return output;
+    }
+
     public static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 

@@ -22,8 +22,8 @@ public class StartTests
             // Answered with Enter (Yes) once the box can take the focus.
             Harness.WaitUntil(() =>
             {
-                Xdotool($"windowfocus --sync {prompt} key Return", allowFailure: true);
-                return Xdotool("search --name \"Crash Reporting\"", allowFailure: true) == "";
+                Harness.Xdotool($"windowfocus --sync {prompt} key Return", allowFailure: true);
+                return Harness.Xdotool("search --name \"Crash Reporting\"", allowFailure: true) == "";
             }, "the answer", 30000);
             WaitForWindow("Remote Desktop");
             first.Kill();
@@ -34,7 +34,7 @@ public class StartTests
         using (var second = StartClient(home))
         {
             WaitForWindow("Remote Desktop");
-            Assert.Equal("", Xdotool("search --name \"Crash Reporting\"", allowFailure: true));
+            Assert.Equal("", Harness.Xdotool("search --name \"Crash Reporting\"", allowFailure: true));
             second.Kill();
         }
     }
@@ -53,17 +53,7 @@ public class StartTests
     private static string WaitForWindow(string title)
     {
         string id = "";
-        Harness.WaitUntil(() => (id = Xdotool($"search --name \"{title}\"", allowFailure: true)) != "", title, 30000);
+        Harness.WaitUntil(() => (id = Harness.Xdotool($"search --name \"{title}\"", allowFailure: true)) != "", title, 30000);
         return id.Split('\n')[0];
-    }
-
-    private static string Xdotool(string args, bool allowFailure = false)
-    {
-        var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true };
-        using var p = Process.Start(psi);
-        string output = p.StandardOutput.ReadToEnd().Trim();
-        p.WaitForExit();
-        if (p.ExitCode != 0 && !allowFailure) throw new InvalidOperationException("xdotool " + args + " failed");
-        return output;
     }
 }

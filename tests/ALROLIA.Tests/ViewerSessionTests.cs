@@ -109,7 +109,7 @@ public class ViewerSessionTests : IClassFixture<FakeHost>
             var local = new Point(view.Width / 2, view.Height / 2);
             return (view.PointToScreen(local), MainForm.ToRemote(local, view.ClientSize, new Size(400, 200)));
         });
-        System.Diagnostics.Process.Start("xdotool", $"mousemove {screenPoint.X} {screenPoint.Y}").WaitForExit();
+        Harness.Xdotool($"mousemove {screenPoint.X} {screenPoint.Y}");
         Packet move;
         do move = _host.Expect(PacketType.MouseInput);
         while (Encoding.UTF8.GetString(move.Data) != $"MOVE|{expected.X}|{expected.Y}|");
