@@ -78,6 +78,7 @@ public class HostSessionTests : IClassFixture<HostFixture>
             var box = Harness.Ui(() => target.Controls.OfType<TextBox>().Single());
             // Keys go to the window that has the X focus, as a window manager would give it on the click.
             Harness.Xdotool($"windowfocus --sync {Harness.Ui(() => target.Handle)}");
+            Harness.Ui(() => box.Focus());
             viewer.Send(PacketType.KeyInput, $"DOWN|{(int)Keys.H}");
             viewer.Send(PacketType.KeyInput, $"UP|{(int)Keys.H}");
             viewer.Send(PacketType.KeyInput, $"DOWN|{(int)Keys.I}");
