@@ -18,22 +18,20 @@ namespace ALROLIA.Core
         private readonly Queue<DateTime> _dropped = new Queue<DateTime>();
         private readonly Queue<double> _rtts = new Queue<double>();
 
-        public long TotalBytesSent { get; private set; }
-        public long TotalBytesReceived { get; private set; }
-
         public void RecordSent(int bytes)
         {
             lock (_lock)
             {
-                TotalBytesSent += bytes;
                 _sent.Enqueue((DateTime.UtcNow, bytes));
                 Trim(DateTime.UtcNow);
             }
         }
 
+        /// <summary>
+        /// The controller paces the sending side only, so what arrives is not part of its figures.
+        /// </summary>
         public void RecordReceived(int bytes)
         {
-            lock (_lock) { TotalBytesReceived += bytes; }
         }
 
         public void RecordDropped()

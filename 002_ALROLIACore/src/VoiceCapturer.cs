@@ -24,8 +24,6 @@ namespace ALROLIA.Core
         public event Action<byte[]> OnVoiceEncoded;
         public event Action<string> OnLog;
 
-        public bool IsRunning => _waveIn != null;
-
         public bool Start()
         {
             if (_waveIn != null) return true;
