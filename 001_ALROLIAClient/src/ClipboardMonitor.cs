@@ -25,8 +25,9 @@ public class ClipboardMonitor : NativeWindow, IDisposable
     public ClipboardMonitor()
     {
         // A handle must exist before registration; the default CreateParams gives a hidden window
-        // that only receives messages.
-        CreateHandle(new CreateParams());
+        // that only receives messages. Its caption is empty, not null, for Mono's X11 driver names
+        // the window with it.
+        CreateHandle(new CreateParams { Caption = "" });
         AddClipboardFormatListener(Handle);
     }
 

@@ -1,14 +1,17 @@
 /*
- * Stand-in for the three user32.dll entry points that MainForm plays remote input through
- * (SetCursorPos, mouse_event, keybd_event), for Linux, where there is no user32: each is
- * played into the X display in $DISPLAY with XTest. Mono maps user32.dll here through the
+ * Stand-in for the user32.dll entry points that the client calls, for Linux, where there is no
+ * user32: the three that MainForm plays remote input through (SetCursorPos, mouse_event,
+ * keybd_event), each played into the X display in $DISPLAY with XTest, and the two that
+ * ClipboardMonitor listens with (AddClipboardFormatListener, RemoveClipboardFormatListener),
+ * which watch the X CLIPBOARD selection with XFixes. Mono maps user32.dll here through the
  * client's App.config (dllmap). See README (stubs).
  *
- * Build: gcc -shared -fPIC -o libuser32.so user32.c -lX11 -lXtst
+ * Build: gcc -shared -fPIC -o libuser32.so user32.c -lX11 -lXtst -lXfixes
  */
 #include <X11/Xlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
+#include <X11/extensions/Xfixes.h>
 #include <stdint.h>
 #include <pthread.h>
 
@@ -118,4 +121,78 @@ void keybd_event(uint8_t vk, uint8_t scan, uint32_t flags, uintptr_t extra)
         if (code) { XTestFakeKeyEvent(d, code, !(flags & KEYEVENTF_KEYUP), CurrentTime); XFlush(d); }
     }
     pthread_mutex_unlock(&lock);
+}
+
+#define WM_CLIPBOARDUPDATE 0x031D
+#define MAX_LISTENERS 64
+
+/* The windows registered with AddClipboardFormatListener, and the thread that tells them. */
+static Window listeners[MAX_LISTENERS];
+static int listener_count;
+static int watching;
+static pthread_mutex_t listeners_lock = PTHREAD_MUTEX_INITIALIZER;
+
+/*
+ * On a display connection of its own, posts WM_CLIPBOARDUPDATE to every listener at each change
+ * of the CLIPBOARD selection's owner, as the ClientMessage that Mono's X11 driver turns into a
+ * message for the window's WndProc (type _SWF_PostMessageAtom: handle, message, wParam, lParam).
+ */
+static void *watch_clipboard(void *arg)
+{
+    Display *d = arg;
+    int event_base, error_base;
+    XFixesQueryExtension(d, &event_base, &error_base);
+    Atom post = XInternAtom(d, "_SWF_PostMessageAtom", False);
+    XFixesSelectSelectionInput(d, DefaultRootWindow(d), XInternAtom(d, "CLIPBOARD", False),
+                               XFixesSetSelectionOwnerNotifyMask);
+    for (;;)
+    {
+        XEvent e;
+        XNextEvent(d, &e);
+        if (e.type != event_base + XFixesSelectionNotify) continue;
+        pthread_mutex_lock(&listeners_lock);
+        for (int i = 0; i < listener_count; i++)
+        {
+            XEvent m = { 0 };
+            m.xclient.type = ClientMessage;
+            m.xclient.window = listeners[i];
+            m.xclient.message_type = post;
+            m.xclient.format = 32;
+            m.xclient.data.l[0] = (long)listeners[i];
+            m.xclient.data.l[1] = WM_CLIPBOARDUPDATE;
+            XSendEvent(d, listeners[i], False, 0, &m);
+        }
+        /* Done with the server before the lock goes, so a removed window is never sent to. */
+        XSync(d, False);
+        pthread_mutex_unlock(&listeners_lock);
+    }
+    return NULL;
+}
+
+int AddClipboardFormatListener(uintptr_t hwnd)
+{
+    pthread_mutex_lock(&listeners_lock);
+    if (!watching)
+    {
+        Display *d = XOpenDisplay(NULL);
+        int event_base, error_base;
+        pthread_t thread;
+        if (d && XFixesQueryExtension(d, &event_base, &error_base) &&
+            pthread_create(&thread, NULL, watch_clipboard, d) == 0)
+            watching = 1;
+    }
+    int ok = watching && listener_count < MAX_LISTENERS;
+    if (ok) listeners[listener_count++] = (Window)hwnd;
+    pthread_mutex_unlock(&listeners_lock);
+    return ok;
+}
+
+int RemoveClipboardFormatListener(uintptr_t hwnd)
+{
+    int found = 0;
+    pthread_mutex_lock(&listeners_lock);
+    for (int i = 0; i < listener_count && !found; i++)
+        if (listeners[i] == (Window)hwnd) { listeners[i] = listeners[--listener_count]; found = 1; }
+    pthread_mutex_unlock(&listeners_lock);
+    return found;
 }

@@ -1,8 +1,11 @@
+using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Text;
 using System.Text.Json;
 using ALROLIA.Client;
 using ALROLIA.Core;
+using Concentus;
+using NAudio.Wave;
 using Xunit;
 
 namespace ALROLIA.Tests;
@@ -145,14 +148,23 @@ public class HostSessionTests : IClassFixture<HostFixture>
             viewer.Send(PacketType.FileTransferComplete, "");
             viewer.Expect(PacketType.FileTransferAck);
         }
-        SendFile(name);
-        SendFile("../" + name);
-        Assert.Equal(content, File.ReadAllBytes(Path.Combine(downloads, name)));
+        string first = Path.Combine(downloads, name);
         string second = Path.Combine(downloads, Path.GetFileNameWithoutExtension(name) + " (1).bin");
-        Assert.Equal(content, File.ReadAllBytes(second));
+        string source = Path.Combine(Path.GetTempPath(), name);
+        try
+        {
+            SendFile(name);
+            SendFile("../" + name);
+            Assert.Equal(content, File.ReadAllBytes(first));
+            Assert.Equal(content, File.ReadAllBytes(second));
+        }
+        finally
+        {
+            // The user's real Downloads folder keeps nothing of the test.
+            foreach (string written in new[] { first, second }) File.Delete(written);
+        }
 
         // Host to viewer.
-        string source = Path.Combine(Path.GetTempPath(), name);
         File.WriteAllBytes(source, content);
         Harness.Ui(() => { _ = session.SendFileAsync(source); });
         Assert.Equal($"{content.Length}|{name}", viewer.ExpectText(PacketType.FileMetadata));
@@ -164,6 +176,7 @@ public class HostSessionTests : IClassFixture<HostFixture>
         viewer.Send(PacketType.FileTransferAck, "");
         var status = Harness.Ui(() => Harness.Field<Label>(Toolbar(), "_fileStatus"));
         Harness.WaitUntil(() => Harness.Ui(() => status.Text) == "Sent " + name, "the sent status");
+        File.Delete(source);
 
         string partial = "partial-" + Guid.NewGuid().ToString("N") + ".txt";
         viewer.Send(PacketType.FileMetadata, $"1000|{partial}");
@@ -175,30 +188,108 @@ public class HostSessionTests : IClassFixture<HostFixture>
     }
 
     [Fact]
-    public void ClipboardText_FromThePartner_LandsOnTheClipboard()
+    public void Clipboard_ALocalCopyReachesThePartner_AndThePartnersTextLandsHereWithoutComingBack()
     {
         var (viewer, _) = OpenSession();
+        // Another program copies: xsel owns the X clipboard, as a desktop application would.
+        string copied = "copied here " + Guid.NewGuid().ToString("N");
+        var psi = new ProcessStartInfo("xsel", "--clipboard --input") { UseShellExecute = false, RedirectStandardInput = true };
+        using (var xsel = Process.Start(psi))
+        {
+            xsel.StandardInput.Write(copied);
+            xsel.StandardInput.Close();
+            xsel.WaitForExit();
+        }
+        Assert.Equal(copied, viewer.ExpectText(PacketType.ClipboardText));
+
         viewer.Send(PacketType.ClipboardText, "copied over there");
         Harness.WaitUntil(() => Harness.Ui(() => Clipboard.GetText()) == "copied over there", "the clipboard");
+        Assert.Throws<TimeoutException>(() => viewer.Expect(PacketType.ClipboardText, 2000));
         End(viewer);
     }
 
     [Fact]
-    public void WithoutAudioDevices_SoundAndVoiceFailToStart_AndTheSessionGoesOn()
+    public void Sound_ReachesTheViewer_AndVoiceCrossesBothWays_UntilItIsTurnedOff()
     {
-        var (viewer, _) = OpenSession();
-        var toolbar = Toolbar();
-        Harness.Ui(() => Harness.FindButton(toolbar, "🎤  Voice: Off").PerformClick());
-        var status = Harness.Ui(() => Harness.Field<Label>(toolbar, "_fileStatus"));
-        Harness.WaitUntil(() => Harness.Ui(() => status.Text) == "No microphone could be opened.", "the voice status");
-        viewer.Send(PacketType.VoiceFrame, new byte[] { 1, 2, 3 });
-        viewer.Send(PacketType.AudioFrame, new byte[] { 1, 2, 3 });
+        // The sound card stand-in's folder: what the host plays, and one microphone for both ends.
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        WriteTone(Path.Combine(dir, "loopback.wav"), 44100, 1000);
+        WriteTone(Path.Combine(dir, "microphone.wav"), 48000, 500);
+        Environment.SetEnvironmentVariable("ALROLIA_SOUND_DIR", dir);
+        try
+        {
+            var (viewer, _) = OpenSession();
+            AssertTone(Decode(viewer, PacketType.AudioFrame, AudioPlayer.Channels), AudioPlayer.Channels, 1000);
 
-        viewer.Send(PacketType.ChatMessage, "still here?");
-        var chat = Harness.Ui(() => Harness.Field<ListBox>(toolbar, "_chat"));
-        Harness.WaitUntil(() => Harness.Ui(() => chat.Items.Contains("Tester: still here?")), "the chat");
-        viewer.Expect(PacketType.ScreenData);
-        End(viewer);
+            // The viewer talks, as its VoiceCapturer sends; the host's speaker plays it.
+            using (var talk = new VoiceCapturer())
+            {
+                talk.OnVoiceEncoded += frame => _ = viewer.Net.SendPacketAsync(new Packet(PacketType.VoiceFrame, frame));
+                Assert.True(talk.Start());
+                string speaker = Path.Combine(dir, "speaker-48000Hz-1ch.wav");
+                Harness.WaitUntil(() => File.Exists(speaker) && new FileInfo(speaker).Length > 48000 * 2 * 2, "two seconds of voice");
+                using var file = new FileStream(speaker, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using var wav = new WaveFileReader(file);
+                var played = new float[wav.SampleCount];
+                wav.ToSampleProvider().Read(played, 0, played.Length);
+                AssertTone(played, 1, 500);
+            }
+
+            // The host talks while its Voice is on.
+            var toolbar = Toolbar();
+            Harness.Ui(() => Harness.FindButton(toolbar, "🎤  Voice: Off").PerformClick());
+            AssertTone(Decode(viewer, PacketType.VoiceFrame, 1), 1, 500);
+            Harness.Ui(() => Harness.FindButton(toolbar, "🎙  Voice: On").PerformClick());
+            Thread.Sleep(300);
+            try { while (true) viewer.Expect(PacketType.VoiceFrame, 0); } catch (TimeoutException) { }
+            Assert.Throws<TimeoutException>(() => viewer.Expect(PacketType.VoiceFrame, 1000));
+            End(viewer);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ALROLIA_SOUND_DIR", null);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    private static void WriteTone(string path, int rate, int hz)
+    {
+        using var wav = new WaveFileWriter(path, new WaveFormat(rate, 16, 1));
+        for (int i = 0; i < rate * 5; i++) wav.WriteSample(0.5f * (float)Math.Sin(2 * Math.PI * hz * i / rate));
+    }
+
+    /// <summary>One second of Opus frames of this type as the receiving end decodes them, after a settling tenth.</summary>
+    private static float[] Decode(FakeViewer viewer, PacketType type, int channels)
+    {
+        var decoder = OpusCodecFactory.CreateDecoder(48000, channels);
+        var pcm = new short[960 * channels];
+        var samples = new List<float>();
+        for (int frame = 0; frame < 55; frame++)
+        {
+            int decoded = decoder.Decode(viewer.Expect(type).Data.AsSpan(), pcm.AsSpan(), 960);
+            if (frame >= 5) samples.AddRange(pcm.Take(decoded * channels).Select(v => v / 32768f));
+        }
+        return samples.ToArray();
+    }
+
+    /// <summary>
+    /// A tone of this pitch at about the loudness it was played (0.5): the median distance between
+    /// rises of the first channel through zero, each after a dip below -0.1, so silence counts none.
+    /// </summary>
+    private static void AssertTone(float[] samples, int channels, int hz)
+    {
+        var rises = new List<int>();
+        bool dipped = false;
+        for (int i = 0; i < samples.Length; i += channels)
+        {
+            if (samples[i] < -0.1f) dipped = true;
+            else if (dipped && samples[i] >= 0) { rises.Add(i / channels); dipped = false; }
+        }
+        var periods = rises.Zip(rises.Skip(1), (a, b) => b - a).OrderBy(p => p).ToList();
+        Assert.True(periods.Count > hz / 2, $"{periods.Count} periods of sound");
+        Assert.InRange(48000.0 / periods[periods.Count / 2], hz * 0.97, hz * 1.03);
+        Assert.InRange(samples.Max(), 0.3f, 0.8f);
     }
 
     [Fact]
