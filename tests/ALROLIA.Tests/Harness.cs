@@ -51,7 +51,7 @@ internal static class Harness
     public static void Ui(Action a) => _ui.Invoke(a);
 
     /// <summary>Starts work on the UI thread without waiting, for work that opens a modal dialog.</summary>
-    public static void UiLater(Action a) => _ui.BeginInvoke(a);
+    public static IAsyncResult UiLater(Action a) => _ui.BeginInvoke(a);
 
     public static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 30000)
     {

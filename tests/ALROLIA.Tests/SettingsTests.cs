@@ -11,16 +11,19 @@ public class SettingsTests : IClassFixture<HostFixture>
 
     public SettingsTests(HostFixture host) => _host = host;
 
+    // The Settings button's click: it reloads settings and the Recent list after the dialog closes.
+    private IAsyncResult _settingsClick;
+
     private SettingsForm OpenSettings()
     {
-        Harness.UiLater(() => Harness.FindButton(_host.Form, "⚙  Settings").PerformClick());
+        _settingsClick = Harness.UiLater(() => Harness.FindButton(_host.Form, "⚙  Settings").PerformClick());
         return Harness.WaitForForm<SettingsForm>();
     }
 
-    private static void Ok(SettingsForm dialog)
+    private void Ok(SettingsForm dialog)
     {
         Harness.Ui(() => dialog.btnOk.PerformClick());
-        Harness.WaitUntil(() => !Harness.IsOpen<SettingsForm>(), "the dialog to close");
+        Harness.WaitUntil(() => _settingsClick.IsCompleted, "the Settings click to finish");
     }
 
     private static void Allow(string button = "Allow Once")

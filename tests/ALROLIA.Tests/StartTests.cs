@@ -15,6 +15,9 @@ public class StartTests
         Directory.CreateDirectory(Path.GetDirectoryName(settingsFile));
         // An unattended password is set (IsConfigured) and the question was never answered.
         File.WriteAllText(settingsFile, "{\"HashedPassword\":\"argon2id$placeholder\"}");
+        // The test's UI thread holds a display connection first: with only xdotool's brief ones,
+        // Xvfb resets as each closes and refuses the client's connection at that moment.
+        Harness.Ui(() => { });
 
         using (var first = StartClient(home))
         {
