@@ -22,7 +22,8 @@ public class SettingsTests : IClassFixture<HostFixture>
 
     private void Ok(SettingsForm dialog)
     {
-        Harness.Ui(() => dialog.btnOk.PerformClick());
+        // OK opens a message box when it refuses a password.
+        Harness.UiLater(() => dialog.btnOk.PerformClick());
         Harness.WaitUntil(() => _settingsClick.IsCompleted, "the Settings click to finish");
     }
 
@@ -71,11 +72,8 @@ public class SettingsTests : IClassFixture<HostFixture>
         Harness.UiLater(() => Harness.FindButton(prompt, "OK").PerformClick());
         Harness.DismissMessageBox();
         Assert.Equal("", Harness.Ui(() => dialog.lblRevealed.Text));
-        Harness.Ui(() =>
-        {
-            Harness.Field<TextBox>(prompt, "txtPwd").Text = "Blue!Harbor42";
-            Harness.FindButton(prompt, "OK").PerformClick();
-        });
+        Harness.Ui(() => Harness.Field<TextBox>(prompt, "txtPwd").Text = "Blue!Harbor42");
+        Harness.UiLater(() => Harness.FindButton(prompt, "OK").PerformClick());
         Harness.WaitUntil(() => Harness.Ui(() => dialog.lblRevealed.Text) == "Blue!Harbor42", "the revealed password");
         Harness.Ui(() => dialog.chkUnattended.Checked = false);
         Ok(dialog);

@@ -55,13 +55,14 @@ public class ViewerSessionTests : IClassFixture<FakeHost>
 
     public ViewerSessionTests(FakeHost host) => _host = host;
 
-    private static MainForm OpenViewer(string partnerId, string password) => Harness.Ui(() =>
+    private static MainForm OpenViewer(string partnerId, string password)
     {
         var settings = new AppSettings { LastUsedDisplayName = "Support Desk" };
-        var f = new MainForm(isHost: false, hostNm: null, settings, partnerId, partnerId, partnerId, password);
-        f.Show();
+        var f = Harness.Ui(() => new MainForm(isHost: false, hostNm: null, settings, partnerId, partnerId, partnerId, password));
+        // Shown connects at once, and a quick refusal opens its message box before Show returns.
+        Harness.UiLater(f.Show);
         return f;
-    });
+    }
 
     private static byte[] Jpeg(int w, int h, Color color)
     {
