@@ -50,7 +50,7 @@ internal static class Harness
     public static T Ui<T>(Func<T> f) => (T)_ui.Invoke(f);
     public static void Ui(Action a) => _ui.Invoke(a);
 
-    /// <summary>Starts work on the UI thread without waiting, for work that opens a modal dialog.</summary>
+    /// <summary>Starts work on the UI thread without waiting, for work that can open a modal dialog.</summary>
     public static IAsyncResult UiLater(Action a) => _ui.BeginInvoke(a);
 
     public static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 30000)
