@@ -172,6 +172,8 @@ public class HostToolbarForm : Form
             _lblTimer.Text = $"{(int)e2.TotalMinutes:D2}:{e2.Seconds:D2}";
         };
         _timer.Start();
+        // The close box ends the toolbar without EndSession, so the timer is released here too.
+        FormClosed += (s, e) => _timer.Dispose();
 
         // Position top-right
         Load += (s, e) =>

@@ -125,7 +125,13 @@ namespace ALROLIA.Client
 
             // Every pending viewer field and the consent state are cleared before the new
             // NetworkManager starts delivering packets, so nothing from a previous session leaks
-            // into this one.
+            // into this one. A connection still waiting for consent or its password gives way:
+            // it is unhooked and closed, so its packets no longer reach the pending state.
+            if (_hostNetwork != null)
+            {
+                _hostNetwork.OnPacketReceived -= OnHostPacketReceived;
+                _hostNetwork.Close();
+            }
             _pendingViewerId = _pendingViewerName = null;
             _pendingViewerPublicKey = null;
             _consentGranted = false;
@@ -1025,6 +1031,8 @@ namespace ALROLIA.Client
         private async Task AskForConsentAsync(string viewerId, string viewerName, string? viewerPublicKey)
         {
             ConsentDialog.ConsentResult consent = ConsentDialog.ConsentResult.Deny;
+            // The answer goes to the connection that asked, even if a newer one has replaced it.
+            var network = _hostNetwork!;
             // The dialog runs on the UI thread through InvokeAsync. consent starts as Deny, so if
             // the dialog never sets a result, the request is refused.
             await this.InvokeAsync(() =>
@@ -1036,7 +1044,7 @@ namespace ALROLIA.Client
 
             if (consent == ConsentDialog.ConsentResult.Deny)
             {
-                await _hostNetwork!.SendPacketAsync(new Packet(PacketType.ConsentDenied, Array.Empty<byte>()));
+                await network.SendPacketAsync(new Packet(PacketType.ConsentDenied, Array.Empty<byte>()));
                 return;
             }
 
@@ -1063,7 +1071,7 @@ namespace ALROLIA.Client
             // Consent is recorded before ConsentGranted is sent, so an AuthenticateRequest that
             // follows right after finds the approval already in place.
             GrantConsent(viewerId);
-            await _hostNetwork!.SendPacketAsync(new Packet(PacketType.ConsentGranted, Array.Empty<byte>()));
+            await network.SendPacketAsync(new Packet(PacketType.ConsentGranted, Array.Empty<byte>()));
         }
 
         // ---------------- viewer ----------------

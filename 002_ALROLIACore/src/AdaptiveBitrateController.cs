@@ -42,9 +42,9 @@ namespace ALROLIA.Core
             bool changed = false;
 
             // Any one signal counts as overload; a rise of more than 80 ms in RTT since the
-            // previous tick triggers even while RTT is still under 250 ms.
+            // previous tick triggers even while RTT is still under 250 ms, once a tick has had one.
             bool overloaded = stats.AverageRttMs > RTT_HIGH_MS
-                || (stats.AverageRttMs - _previousRtt) > RTT_RISING_MS
+                || (_previousRtt > 0 && (stats.AverageRttMs - _previousRtt) > RTT_RISING_MS)
                 || stats.CurrentBitrateKbps > BITRATE_CAP_KBPS
                 || stats.RecentFramesDropped > 5;
 

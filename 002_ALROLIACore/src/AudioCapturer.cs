@@ -48,8 +48,9 @@ namespace ALROLIA.Core
 
                 NAudio.Wave.ISampleProvider sp = _buffered.ToSampleProvider();
                 // The chain converts whatever the device mix format is into the 48 kHz stereo the
-                // encoder was created for.
+                // encoder was created for; a surround mix keeps its front left and right channels.
                 if (sp.WaveFormat.Channels == 1) sp = new NAudio.Wave.SampleProviders.MonoToStereoSampleProvider(sp);
+                if (sp.WaveFormat.Channels > 2) sp = new NAudio.Wave.SampleProviders.MultiplexingSampleProvider(new[] { sp }, 2);
                 if (sp.WaveFormat.SampleRate != SampleRate) sp = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(sp, SampleRate);
                 _sampleChain = sp;
 
@@ -75,6 +76,8 @@ namespace ALROLIA.Core
             var shortBuf = new short[InterleavedSamples];
             var opusOut = new byte[4000];
             const int tickMs = 20;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            long nextTickMs = 0;
 
             while (_running)
             {
@@ -103,9 +106,11 @@ namespace ALROLIA.Core
                     }
                 }
                 catch { }
-                // Pacing is a fixed 20 ms sleep on top of the encode time, so frames can trail
-                // real time slightly.
-                Thread.Sleep(tickMs);
+                // Each frame is due 20 ms after the last on a steady clock, so the encode time is
+                // taken out of the sleep and the pump keeps up with real time.
+                nextTickMs += tickMs;
+                int wait = (int)(nextTickMs - clock.ElapsedMilliseconds);
+                if (wait > 0) Thread.Sleep(wait);
             }
         }
 

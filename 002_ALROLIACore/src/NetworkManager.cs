@@ -21,9 +21,9 @@ namespace ALROLIA.Core
         private KeyExchange? _localKex;
         private byte[]? _sessionKey;
         private bool _handshakeComplete;
-        // Fires (once) when the ECDH handshake completes.  Lets the UI wait for
-        // authentication WITHOUT polling/sleeping.
-        private readonly System.Threading.Tasks.TaskCompletionSource<bool> _handshakeTcs =
+        // Fires (once per connection) when the ECDH handshake completes.  Lets the UI wait for
+        // authentication WITHOUT polling/sleeping.  Close() replaces it for the next connection.
+        private System.Threading.Tasks.TaskCompletionSource<bool> _handshakeTcs =
             new System.Threading.Tasks.TaskCompletionSource<bool>(
                 System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
         private bool _isRunning;
@@ -464,6 +464,7 @@ namespace ALROLIA.Core
         private async Task ReceiveLoop()
         {
             byte[] lengthBuffer = new byte[4];
+            var client = _client;
             try
             {
                 while (_isRunning && _client!.Connected)
@@ -549,8 +550,12 @@ namespace ALROLIA.Core
             finally
             {
                 // Any end that this side did not start (EOF, a bad frame, an exception) is a drop.
-                if (!_closing) OnDisconnected?.Invoke();
-                Close();
+                // A loop whose connection was already closed or replaced leaves the new one alone.
+                if (client == _client)
+                {
+                    if (!_closing) OnDisconnected?.Invoke();
+                    Close();
+                }
             }
         }
 
@@ -638,6 +643,8 @@ namespace ALROLIA.Core
             _closing = true;    // Set FIRST thing — before anything else
             _isRunning = false;
             _handshakeComplete = false;
+            _handshakeTcs = new System.Threading.Tasks.TaskCompletionSource<bool>(
+                System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
 
             try { _pingTimer?.Stop(); _pingTimer?.Dispose(); _pingTimer = null; } catch { }
             try { _localKex?.Dispose(); _localKex = null; } catch { }
@@ -651,6 +658,7 @@ namespace ALROLIA.Core
 
             try { _stream?.Close(); } catch { }
             try { _client?.Close(); } catch { }
+            _client = null;
             try { _listener?.Stop(); } catch { }
             try { _udpSocket?.Close(); } catch { }
         }

@@ -107,23 +107,24 @@ namespace ALROLIA.Core
 
         /// Compares the current screen against the last sent frame, tile by
         /// tile. Returns changed tiles as JPEG, each prefixed with its index.
-        /// The first call (and any call after a resolution change) returns
+        /// The first call (and any call after a resolution change or an error) returns
         /// null, which tells the host to send a full base frame. A return of
         /// an empty list means nothing changed this tick.
         public List<byte[]> GetChangedChunks()
         {
             var changedChunks = new List<byte[]>();
+            Bitmap fullCapture = null, currentFrame = null;
 
             try
             {
                 Rectangle bounds = TargetBounds();
-                Bitmap fullCapture = new Bitmap(bounds.Width, bounds.Height);
+                fullCapture = new Bitmap(bounds.Width, bounds.Height);
                 using (Graphics g = Graphics.FromImage(fullCapture))
                 {
                     g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
                 }
 
-                Bitmap currentFrame = IsGrayscale ? MakeGrayscale(fullCapture) : fullCapture;
+                currentFrame = IsGrayscale ? MakeGrayscale(fullCapture) : fullCapture;
 
                 // No reference, or the resolution changed underneath us:
                 // tell the caller to fall back to a full base frame.
@@ -189,9 +190,11 @@ namespace ALROLIA.Core
             }
             catch
             {
-                // After an error the result reads as "nothing changed" rather than null, so no
-                // full frame is forced.
-                return new List<byte[]>();
+                // Tiles drawn into the reference before the error were never sent, so the result
+                // is null and a full frame is sent instead.
+                currentFrame?.Dispose();
+                fullCapture?.Dispose();
+                return null;
             }
 
             return changedChunks;
@@ -238,13 +241,14 @@ namespace ALROLIA.Core
                 Marshal.Copy(data1.Scan0, pixels1, 0, bytes);
                 Marshal.Copy(data2.Scan0, pixels2, 0, bytes);
 
-                // Sampling every 40th byte keeps the per-tile comparison cheap.
+                // Sampling the whole 4-byte pixel at every 40th byte (every 10th pixel) keeps the
+                // per-tile comparison cheap while a change to any one channel still counts.
                 const int checkStep = 40;
-                // Only sampled bytes are compared. A change that touches none of them leaves the
+                // Only sampled pixels are compared. A change that touches none of them leaves the
                 // tile unsent.
                 for (int i = 0; i < bytes; i += checkStep)
                 {
-                    if (pixels1[i] != pixels2[i])
+                    if (BitConverter.ToInt32(pixels1, i) != BitConverter.ToInt32(pixels2, i))
                         return true;
                 }
                 return false;

@@ -68,7 +68,7 @@ namespace ALROLIA.Core
                     Verb = "runas",
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                var proc = Process.Start(psi);
+                using var proc = Process.Start(psi);
                 if (proc == null) return false;
                 // Waits at most 30 s. Reading ExitCode on a process that is still running throws,
                 // and that also ends as false.

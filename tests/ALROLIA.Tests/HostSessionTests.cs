@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Text;
@@ -62,6 +63,7 @@ public class HostSessionTests : IClassFixture<HostFixture>
             f.Show();
             return f;
         });
+        Form plain = null;
         try
         {
             Packet tile;
@@ -87,10 +89,34 @@ public class HostSessionTests : IClassFixture<HostFixture>
             viewer.Send(PacketType.KeyInput, $"DOWN|{(int)Keys.I}");
             viewer.Send(PacketType.KeyInput, $"UP|{(int)Keys.I}");
             Harness.WaitUntil(() => Harness.Ui(() => box.Text) == "hi", "the keys");
+
+            // A plain window in the next tile turns from red to green: only the red and green of
+            // its pixels change, and the tile is sent again.
+            void ExpectTile1(Func<Color, bool> shows)
+            {
+                var until = DateTime.UtcNow.AddSeconds(10);
+                while (true)
+                {
+                    var p = viewer.Expect(PacketType.ScreenChunk, 10000);
+                    if (p.Data[0] == 1)
+                        using (var jpeg = new JpegVideoDecoder().DecodeFrame(p.Data.Skip(1).ToArray()))
+                            if (shows(jpeg.GetPixel(100, 60))) return;
+                    if (DateTime.UtcNow > until) throw new TimeoutException("No such tile 1");
+                }
+            }
+            plain = Harness.Ui(() =>
+            {
+                var f = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(primary.Width / 4 + 20, 20, 160, 100), BackColor = Color.Red };
+                f.Show();
+                return f;
+            });
+            ExpectTile1(c => c.R > 200 && c.G < 60);
+            Harness.Ui(() => plain.BackColor = Color.Lime);
+            ExpectTile1(c => c.G > 200 && c.R < 60);
         }
         finally
         {
-            Harness.Ui(() => target.Close());
+            Harness.Ui(() => { target.Close(); plain?.Close(); });
             End(viewer);
         }
     }
@@ -248,6 +274,48 @@ public class HostSessionTests : IClassFixture<HostFixture>
         }
         finally
         {
+            Environment.SetEnvironmentVariable("ALROLIA_SOUND_DIR", null);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void Sound_FromASurroundMix_IsItsFrontPair_EncodedAtTheRateOfRealTime()
+    {
+        // Six channels as a surround device mixes them: the front pair plays 1 kHz, the rest 300 Hz.
+        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        using (var wav = new WaveFileWriter(Path.Combine(dir, "loopback.wav"), new WaveFormat(44100, 16, 6)))
+            for (int i = 0; i < 44100 * 10; i++)
+                for (int channel = 0; channel < 6; channel++)
+                    wav.WriteSample(0.5f * (float)Math.Sin(2 * Math.PI * (channel < 2 ? 1000 : 300) * i / 44100));
+        Environment.SetEnvironmentVariable("ALROLIA_SOUND_DIR", dir);
+        var frames = new BlockingCollection<byte[]>();
+        var capturer = new AudioCapturer();
+        try
+        {
+            capturer.OnAudioEncoded += frames.Add;
+            Assert.True(capturer.Start());
+            var decoder = OpusCodecFactory.CreateDecoder(48000, 2);
+            var pcm = new short[960 * 2];
+            var samples = new List<float>();
+            for (int frame = 0; frame < 55; frame++)
+            {
+                int decoded = decoder.Decode(frames.Take().AsSpan(), pcm.AsSpan(), 960);
+                if (frame >= 5) samples.AddRange(pcm.Take(decoded * 2).Select(v => v / 32768f));
+            }
+            AssertTone(samples.ToArray(), 2, 1000);
+
+            // One 20 ms frame for each 20 ms that passes, however long the encoding takes.
+            while (frames.TryTake(out _)) { }
+            var clock = Stopwatch.StartNew();
+            int count = 0;
+            while (clock.ElapsedMilliseconds < 4000) if (frames.TryTake(out _, 100)) count++;
+            Assert.InRange(count, clock.ElapsedMilliseconds / 20 - 5, clock.ElapsedMilliseconds / 20 + 5);
+        }
+        finally
+        {
+            capturer.Dispose();
             Environment.SetEnvironmentVariable("ALROLIA_SOUND_DIR", null);
             Directory.Delete(dir, true);
         }

@@ -94,6 +94,25 @@ public class LoginFormTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public void ASecondConnectionWhileTheFirstAwaitsConsent_ClosesTheFirst_WhoseDialogAnswersNoOneElse()
+    {
+        using var first = new FakeViewer();
+        var dropped = new ManualResetEventSlim();
+        first.Net.OnDisconnected += () => dropped.Set();
+        first.Connect();
+        var firstDialog = Harness.WaitForForm<ConsentDialog>();
+        using var second = new FakeViewer().Connect();
+        var secondDialog = Harness.WaitForForm<ConsentDialog>(d => d.ViewerDeviceId == second.DeviceId);
+        Assert.True(dropped.Wait(5000), "the first connection is closed");
+
+        Harness.Ui(() => Harness.FindButton(secondDialog, "Deny").PerformClick());
+        second.Expect(PacketType.ConsentDenied);
+        Harness.Ui(() => Harness.FindButton(firstDialog, "Allow Once").PerformClick());
+        Harness.WaitUntil(() => !Harness.IsOpen<ConsentDialog>(), "the dialogs to close");
+        Assert.Throws<TimeoutException>(() => second.Expect(PacketType.ConsentGranted, 2000));
+    }
+
+    [Fact]
     public void AllowThenTheRightPassword_OpensTheSession_AndItsEndReturnsToTheMainWindow()
     {
         using var viewer = new FakeViewer().Connect("Helpdesk");

@@ -18,6 +18,7 @@ public class RelayTests
         var hostGot = new TaskCompletionSource<string>();
         host.OnPacketReceived += p => hostGot.TrySetResult(p.Type + ":" + Encoding.UTF8.GetString(p.Data));
         var sessionOpened = new TaskCompletionSource<bool>();
+        var silentSession = new TaskCompletionSource<TcpClient>();
 
         int port = Harness.Relay.Port;
         var cfg = ClientConfig.Current;
@@ -25,6 +26,8 @@ public class RelayTests
         using var relay = new RelayControlClient(cfg.ServerHost, cfg.ServerPort);
         relay.OnIncomingSession += (client, stream) =>
         {
+            // The second session reaches a host that never answers the key exchange.
+            if (sessionOpened.Task.IsCompleted) { silentSession.TrySetResult(client); return; }
             host.StartHostListening(client, stream);
             sessionOpened.TrySetResult(true);
         };
@@ -43,11 +46,18 @@ public class RelayTests
             Assert.True(viewer.SendPacketAsync(new Packet(PacketType.ChatMessage, Encoding.UTF8.GetBytes("hello"))).Result);
             Assert.True(hostGot.Task.Wait(5000));
             Assert.Equal("ChatMessage:hello", hostGot.Task.Result);
+
+            // A second connection on the same manager waits for its own handshake.
+            viewer.Close();
+            viewer.ConnectToHostAsync(cfg.ServerHost, cfg.ServerPort, relay.RegisteredId).Wait(15000);
+            Assert.True(silentSession.Task.Wait(5000));
+            Assert.False(viewer.WaitForHandshakeAsync(1000).Result);
         }
         finally
         {
             viewer.Close();
             host.Close();
+            if (silentSession.Task.IsCompleted) silentSession.Task.Result.Close();
         }
     }
 
