@@ -166,10 +166,10 @@ public class HostToolbarForm : Form
         _timer = new System.Windows.Forms.Timer { Interval = 1000 };
         _timer.Tick += (s, e) =>
         {
-            var e2 = DateTime.Now - _start;
+            var elapsed = DateTime.Now - _start;
             // Minutes come from TotalMinutes and are not limited to 59. For example, 75 minutes
             // and 5 seconds shows as 75:05.
-            _lblTimer.Text = $"{(int)e2.TotalMinutes:D2}:{e2.Seconds:D2}";
+            _lblTimer.Text = $"{(int)elapsed.TotalMinutes:D2}:{elapsed.Seconds:D2}";
         };
         _timer.Start();
         // The close box ends the toolbar without EndSession, so the timer is released here too.

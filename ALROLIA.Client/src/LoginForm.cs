@@ -645,7 +645,7 @@ namespace ALROLIA.Client
             card.Controls.Add(_recentList, 0, 8);
             RefreshRecentList();
 
-            // Both viewer fields: Enter connects from either, not just the PIN box.
+            // Both viewer fields: Enter connects from either, not just the password box.
             void EnterConnects(TextBox t) => t.KeyDown += (s, e) =>
             {
                 // SuppressKeyPress stops the beep that Enter makes in a single-line box.
@@ -916,10 +916,10 @@ namespace ALROLIA.Client
                         _trustChallenge = DeviceIdentity.NewChallenge();
                         _trustChallengeSentUtc = DateTime.UtcNow;
                         // Only the challenge is sent here; consent stays ungranted until a valid
-                        // TrustResponse arrives, so an AuthenticateRequest sent meanwhile is
+                        // TrustProof arrives, so an AuthenticationResponse sent meanwhile is
                         // refused.
                         await _hostNetwork!.SendPacketAsync(new Packet(PacketType.TrustChallenge, _trustChallenge));
-                        return;   // the answer arrives as a TrustResponse, handled below
+                        return;   // the answer arrives as a TrustProof, handled below
                     }
 
                     await AskForConsentAsync(viewerId, viewerName, _pendingViewerPublicKey);
@@ -930,7 +930,7 @@ namespace ALROLIA.Client
                 {
                     // All four conditions must hold: a challenge is outstanding, it is under 30
                     // seconds old, the bound key is known, and the signature verifies over exactly
-                    // those challenge bytes. A TrustResponse with no challenge pending counts as
+                    // those challenge bytes. A TrustProof with no challenge pending counts as
                     // unproven and falls through to the dialog.
                     bool proven =
                         _trustChallenge is not null &&
@@ -995,7 +995,7 @@ namespace ALROLIA.Client
                     if (verified)
                     {
                         _rateLimiter.RegisterSuccess(viewerId);
-                        // Cleared before the session opens, so a second AuthenticateRequest on the
+                        // Cleared before the session opens, so a second AuthenticationResponse on the
                         // same approval is refused by the check above.
                         _consentGranted = false;   // one approval opens one session
 
@@ -1068,7 +1068,7 @@ namespace ALROLIA.Client
                 }
             }
 
-            // Consent is recorded before ConsentGranted is sent, so an AuthenticateRequest that
+            // Consent is recorded before ConsentGranted is sent, so an AuthenticationResponse that
             // follows right after finds the approval already in place.
             GrantConsent(viewerId);
             await network.SendPacketAsync(new Packet(PacketType.ConsentGranted, Array.Empty<byte>()));

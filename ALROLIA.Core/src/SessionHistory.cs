@@ -23,7 +23,7 @@ namespace ALROLIA.Core
     {
         private static readonly string Dir =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ALROLIA");
-        private static readonly string File_ = Path.Combine(Dir, "session_history.json");
+        private static readonly string HistoryFile = Path.Combine(Dir, "session_history.json");
         private const int MaxEntries = 200;
         private static readonly object _lock = new object();
 
@@ -33,10 +33,10 @@ namespace ALROLIA.Core
             {
                 try
                 {
-                    if (!File.Exists(File_)) return new List<SessionRecord>();
+                    if (!File.Exists(HistoryFile)) return new List<SessionRecord>();
                     // A missing, unreadable or malformed file, or a JSON null, all yield an empty
                     // list rather than an exception.
-                    return JsonSerializer.Deserialize<List<SessionRecord>>(File.ReadAllText(File_)) ?? new List<SessionRecord>();
+                    return JsonSerializer.Deserialize<List<SessionRecord>>(File.ReadAllText(HistoryFile)) ?? new List<SessionRecord>();
                 }
                 catch { return new List<SessionRecord>(); }
             }
@@ -58,7 +58,7 @@ namespace ALROLIA.Core
                     Directory.CreateDirectory(Dir);
                     // Write failures are swallowed, so losing a history entry never interrupts the
                     // caller.
-                    File.WriteAllText(File_, JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true }));
+                    File.WriteAllText(HistoryFile, JsonSerializer.Serialize(list, new JsonSerializerOptions { WriteIndented = true }));
                 }
                 catch { }
             }
@@ -68,7 +68,7 @@ namespace ALROLIA.Core
         {
             lock (_lock)
             {
-                try { if (File.Exists(File_)) File.Delete(File_); } catch { }
+                try { if (File.Exists(HistoryFile)) File.Delete(HistoryFile); } catch { }
             }
         }
     }
