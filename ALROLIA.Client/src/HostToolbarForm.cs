@@ -187,7 +187,7 @@ public class HostToolbarForm : Form
 
     private Button MakeBtn(string text, int x, Control parent, int w)
     {
-        var b = new Button
+        return new Button
         {
             Parent = parent,
             Text = text,
@@ -197,7 +197,6 @@ public class HostToolbarForm : Form
             Font = new Font("Segoe UI", 9),
             Cursor = Cursors.Hand
         };
-        return b;
     }
 
     private void DoSend()

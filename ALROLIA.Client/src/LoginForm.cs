@@ -387,7 +387,7 @@ namespace ALROLIA.Client
                 Width = LinkStripW,
                 Text = "product.example",
                 Font = new System.Drawing.Font("Segoe UI", 8F, System.Drawing.FontStyle.Underline),
-                ForeColor = ColorTranslator.FromHtml("#448EE4"),
+                ForeColor = clrHeader,
                 BackColor = System.Drawing.Color.Transparent,
                 TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
                 Cursor = Cursors.Hand
@@ -704,7 +704,7 @@ namespace ALROLIA.Client
                 Margin = new Padding(0, 0, 0, 2)
             };
             action.FlatStyle = FlatStyle.Flat;
-            action.BackColor = System.Drawing.Color.FromArgb(248, 249, 251);
+            action.BackColor = ClrPanelAlt;
             action.ForeColor = ClrText;
             action.Font = new System.Drawing.Font("Segoe UI", 8F);
             action.Cursor = Cursors.Hand;
@@ -719,11 +719,10 @@ namespace ALROLIA.Client
             // text is really set.
             try { Clipboard.SetText(text); }
             catch { return; }   // clipboard can be locked by another app - not fatal
-            string original = restoreText;
             btn.Text = "Copied";
             await Task.Delay(1200);
             // The form may close during the 1.2-second delay.
-            try { if (!btn.IsDisposed) btn.Text = original; } catch { }
+            try { if (!btn.IsDisposed) btn.Text = restoreText; } catch { }
         }
 
         private static readonly System.Drawing.Color ClrBorder = System.Drawing.Color.FromArgb(222, 226, 232);
@@ -1392,8 +1391,7 @@ namespace ALROLIA.Client
 
             void Hover(bool on)
             {
-                var bg = on ? System.Drawing.Color.FromArgb(240, 246, 253) : System.Drawing.Color.White;
-                row.BackColor = bg;
+                row.BackColor = on ? System.Drawing.Color.FromArgb(240, 246, 253) : System.Drawing.Color.White;
             }
 
             foreach (Control c in new Control[] { row, glyph, lblName, lblId, lblWhen })

@@ -126,8 +126,8 @@ namespace ALROLIA.Core
                 if (await _stream!.ReadAsync(one, 0, 1) == 0)
                     return null;                 // peer closed
                 byte b = one[0];
-                if (b == (byte)'\n') break;
-                if (b != (byte)'\r')
+                if (b == '\n') break;
+                if (b != '\r')
                     sb.Append((char)b);
             }
             return sb.ToString();
